@@ -1,0 +1,99 @@
+using System;
+using System.ComponentModel;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using System.Security.Permissions;
+
+namespace Controls {
+
+   /// <summary>
+   /// Right-aligned box for positive whole numbers. Zero and a leading zero are refused for a first
+   /// character or a paste.
+   /// </summary>
+   public class Int32GEZero : TextBoxForSingleLine {
+      private Regex regex = new Regex("^[1-9][0-9]*$");
+
+      public Int32GEZero() {
+         base.ImeMode = ImeMode.Disable;
+         this.TextAlign = HorizontalAlignment.Right;
+         this.CausesValidation = true;
+      }
+
+      [Browsable(false)]
+      [EditorBrowsable(EditorBrowsableState.Never)]
+      protected new ImeMode ImeMode {
+         get {
+            return ImeMode.Disable;
+         }
+         set {
+         }
+      }
+
+      /// <summary>
+      /// Backspace passes and Enter and Escape are swallowed. A first digit must be 1–9; later ones
+      /// may be 0–9.
+      /// </summary>
+      protected virtual void OnChar(KeyPressEventArgs e) {
+         switch (e.KeyChar) {
+            case (char)8: break;
+            case (char)13:
+            case (char)27:
+               e.Handled = true;
+               return;
+            default:
+               int len = this.TextLength;
+               // Uses the whole text length, not the caret position, to decide which rule applies.
+               if (len == 0) {
+                  if (e.KeyChar < '1' || '9' < e.KeyChar) {
+                     e.Handled = true;
+                     return;
+                  }
+               } else {
+                  if (e.KeyChar < '0' || '9' < e.KeyChar) {
+                     e.Handled = true;
+                  }
+               }
+
+               break;
+         }
+      }
+
+      protected virtual bool OnPaste(EventArgs e) {
+         bool ret = false;
+         if (Clipboard.ContainsText()) {
+            String text = Clipboard.GetText();
+            // Pasted text must match the whole pattern, so "120" passes but "012", "0" and "-5" do
+            // not.
+            if (regex.IsMatch(text)) {
+               // MaxLength 5, with "12" typed and nothing selected, leaves 3, so "345" fits but
+               // "3456" is refused.
+               if (this.MaxLength - (this.TextLength - this.SelectionLength) >= text.Length) {
+                  ret = true;
+               }
+            }
+         }
+
+         return ret;
+      }
+
+      [SecurityPermission(SecurityAction.Demand, Flags = SecurityPermissionFlag.UnmanagedCode)]
+      protected override void WndProc(ref Message m) {
+         switch (m.Msg) {
+            // A refused character or paste returns before the base WndProc.
+            case 0x102:
+               KeyPressEventArgs ke = new KeyPressEventArgs((Char)m.WParam.ToInt32());
+               OnChar(ke);
+               if (ke.Handled) return;
+               break;
+            case 0x0302:
+               if (!OnPaste(EventArgs.Empty)) {
+                  return;
+               }
+               break;
+         }
+
+         base.WndProc(ref m);
+      }
+   }
+
+}
