@@ -13,6 +13,21 @@ namespace Component
 	using System.Runtime.CompilerServices;
 	using System.Runtime.InteropServices;
 
+	#region "【ＵＴＦ１６のままの文字列バッファの共通部分】"
+	//
+	//  【ＵＴＦ１６のままの文字列バッファの共通部分】
+	//
+	//  StringQueue はこの形で文字列を受け渡す
+	//
+	public unsafe interface IStringBuffer
+	{
+		char* Buffer { get; }
+		int Length { get; }
+		void Set(char* lpText, int OfIndex, int Width);
+		void Clear();
+	}
+	#endregion
+
 	#region "【ＵＴＦ１６のままの文字列バッファ】"
 	//
 	//  【ＵＴＦ１６のままの文字列バッファ】
@@ -147,8 +162,7 @@ namespace Component
 		}
 		public int IndexOf(char Key)
 		{
-			// The search starts at index 1, so the character at position 0 is never matched.
-			return StringBuffer.ScanHelper(Key, this, 1);
+			return StringBuffer.ScanHelper(Key, this, 0);
 		}
 		#endregion
 
@@ -450,14 +464,14 @@ namespace Component
 			if (this._Buffer != IntPtr.Zero)	// 既に確保しておったら
 				Marshal.FreeHGlobal(this._Buffer);
 			//
-			this._Buffer = Marshal.AllocHGlobal(Capacity * Marshal.SystemDefaultCharSize);
+			this._Buffer = Marshal.AllocHGlobal(Capacity * sizeof(char));
 			this._Capacity = Capacity;
 		}
 		//
 		private void ReallocBuffer(int Capacity)
 		{
 			Capacity	= (Capacity + 3) / 4 * 4;
-			IntPtr		newBuffer = Marshal.AllocHGlobal(Capacity * Marshal.SystemDefaultCharSize);
+			IntPtr		newBuffer = Marshal.AllocHGlobal(Capacity * sizeof(char));
 			//
 			if (this._Buffer != IntPtr.Zero) { // 既に確保しておったら
 				if (this._Length > 0)
@@ -513,7 +527,7 @@ namespace Component
 		//
 		private unsafe static void CopyHelper(char* fpSrc, char* fpDst, int Width)
 		{
-			Win32.RtlCopyMemory(fpDst, fpSrc, Width * Marshal.SystemDefaultCharSize);
+			Win32.RtlCopyMemory(fpDst, fpSrc, Width * sizeof(char));
 		}
 		#endregion
 
@@ -564,7 +578,7 @@ namespace Component
 			#region "空間を確保する"
 			internal unsafe Segment(int SegmentSize, StringQueue Parent)
 			{
-				this.m_Buffer	= Marshal.AllocHGlobal(SegmentSize * Marshal.SystemDefaultCharSize);
+				this.m_Buffer	= Marshal.AllocHGlobal(SegmentSize * sizeof(char));
 				Win32.RtlZeroMemoryC((char*)this.m_Buffer, SegmentSize);
 				this.m_Length	= SegmentSize;
 				this.m_Parent	= Parent;

@@ -4,6 +4,8 @@ using System.Windows.Forms;
 using System.Text.RegularExpressions;
 using System.Security.Permissions;
 
+using Component;
+
 namespace Controls
 {
 	/// <summary>

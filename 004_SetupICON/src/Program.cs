@@ -28,16 +28,16 @@ namespace SetupICON
             docpath = docpath.Substring(0, firstindex);
 
             //マニュアル
-            ShortcutHelprt.ShowShortcutICONToDesktop(@"\減価償却支援システムのドキュメント.lnk",
+            ShortcutHelper.ShowShortcutICONToDesktop(@"\減価償却支援システムのドキュメント.lnk",
                 docpath + @"\減価償却DOCs", @"C:\Windows\System32\shell32.DLL,126", "減価償却支援システムのドキュメント", false);
             //SQLServerのＤＢエンジン
-            ShortcutHelprt.ShowShortcutICONToDesktop(@"\①６４ﾋﾞｯﾄＤＢ管理ｼｽﾃﾑのインストール.lnk",
+            ShortcutHelper.ShowShortcutICONToDesktop(@"\①６４ﾋﾞｯﾄＤＢ管理ｼｽﾃﾑのインストール.lnk",
                 path + @"\SQLServer2016-SSEI-Expr.EXE", path + @"\setup.ico", "６４ﾋﾞｯﾄＤＢエンジンをインストールします。", false);
             //SQLServerのＤＢエンジンの接続設定
-            ShortcutHelprt.ShowShortcutICONToDesktop(@"\②ＤＢ管理システムとの接続設定.lnk",
+            ShortcutHelper.ShowShortcutICONToDesktop(@"\②ＤＢ管理システムとの接続設定.lnk",
                 path + @"\SetupDBConnection.EXE", path + @"\setup.ico", "ＤＢ管理システムとの接続設定を行います。", false);
             //減価償却支援システムのＤＢセットアップ
-            ShortcutHelprt.ShowShortcutICONToDesktop(@"\③減価償却ＤＢのセットアップ.lnk",
+            ShortcutHelper.ShowShortcutICONToDesktop(@"\③減価償却ＤＢのセットアップ.lnk",
                 path + @"\DBSetup.CMD", path + @"\setup.ico", "減価償却のＤＢをセットアップします。", true);
             // Always 0; failures surface only as exceptions.
             return 0;
