@@ -14,28 +14,27 @@ namespace Tests
 	public class TracerTests
 	{
 		[Fact]
-		public void Trace_lines_are_timestamped_into_the_daily_file_of_the_Tracer_folder()
+		public void Trace_lines_are_timestamped_into_the_daily_file_which_rolls_when_full()
 		{
 			Assert.Equal(0, Install.SetupExitCode);
-			string Mark = Guid.NewGuid().ToString("N");
+			string Mark = Guid.NewGuid().ToString("N"), Day = Path.Combine(Install.Log,
+				string.Format("{0}-{1:00}", Process.GetCurrentProcess().ProcessName, DateTime.Now.Day));
 			Tracer.Trace("{0} {1}", Mark, 1);
 			Tracer.TraceError(Mark, "Proc", new InvalidOperationException("boom"));
 			Tracer.Dump(Mark + ":", Enumerable.Range(0, 12).Select(i => (byte)i).ToArray(), 0, 12);
+			Tracer.Trace(new string('x', 4096));
+			Install.WaitFor(() => Install.LogLines().Any(l => l.EndsWith("x")));
+			Tracer.Trace(Mark + " next");
+			Install.WaitFor(() => Install.LogLines().Any(l => l.EndsWith(Mark + " next")));
 
-			string Log = Path.GetFullPath(string.Format("log/{0}-{1:00}.LOG", Process.GetCurrentProcess().ProcessName, DateTime.Now.Day));
-			string[] Lines = null;
-			Install.WaitFor(() => File.Exists(Log) && (Lines = ReadShared(Log).Where(l => l.Contains(Mark)).ToArray()).Length == 3);
+			string[] Lines = File.ReadAllLines(Day + ".LOG").Where(l => l.Contains(Mark)).ToArray();
+			Assert.Equal(3, Lines.Length);
 			Assert.All(Lines, l => Assert.Matches(@"^\d\d:\d\d:\d\d\.\d{3} ", l));
 			Assert.EndsWith(" " + Mark + " 1", Lines[0]);
-			Assert.Contains(Mark + "：Proc(-2146233079)boom", Lines[1]);
+			Assert.EndsWith(" " + Mark + "：Proc(-2146233079)boom", Lines[1]);
 			Assert.EndsWith(" " + Mark + ":0001020304+0506070809*0A0B", Lines[2]);
-		}
-
-		public static string[] ReadShared(string Path)
-		{
-			using (FileStream Stream = new FileStream(Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-			using (StreamReader Reader = new StreamReader(Stream))
-				return Reader.ReadToEnd().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+			Assert.Contains(Mark + " next", File.ReadAllText(Day + "[1].LOG"));
+			Assert.False(File.Exists(Day + "[9].LOG"));
 		}
 	}
 

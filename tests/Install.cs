@@ -28,12 +28,20 @@ namespace Tests
 	{
 		public const string Args = " localhost genka shokyaku";
 		public static readonly string Root = Path.GetFullPath("..");
+		public static readonly string Log = Path.GetFullPath("log");
 		public static readonly int SetupExitCode;
 
 		static Install()
 		{
-			string Name = Process.GetCurrentProcess().ProcessName;
-			File.Copy("Tests.dll.config", Name + ".exe.config", true);
+			// Tracer's folder is made absolute: under Mono, MONO_IOMAP maps "log\\…" only when a file is opened.
+			if (Directory.Exists(Log)) Directory.Delete(Log, true);
+			Directory.CreateDirectory(Log);
+			File.WriteAllText(Process.GetCurrentProcess().ProcessName + ".exe.config",
+				File.ReadAllText("Tests.dll.config").Replace("Folder=log", "Folder=" + Log));
+			// A file of this day number from last month, which Tracer drops when it opens the day's file.
+			string Old = Path.Combine(Log, string.Format("{0}-{1:00}[9].LOG", Process.GetCurrentProcess().ProcessName, DateTime.Now.Day));
+			File.WriteAllText(Old, "");
+			File.SetLastWriteTime(Old, DateTime.Now.AddMonths(-1));
 			if (Environment.GetEnvironmentVariable("ComSpec") == null)
 				Environment.SetEnvironmentVariable("ComSpec", Path.Combine(Root, "../stubs/cmd"));
 			if (Directory.Exists("../SQL")) Directory.Delete("../SQL", true);
@@ -41,10 +49,39 @@ namespace Tests
 			SetupExitCode = Component.Execute.CMDFile("..\\DB\\DBSetup.CMD", Args, true);
 		}
 
+		// The lines of all this day's log files, oldest file first.
+		public static string[] LogLines()
+		{
+			return Directory.GetFiles(Log).OrderBy(f => File.GetLastWriteTime(f)).SelectMany(f => {
+				using (FileStream Stream = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+				using (StreamReader Reader = new StreamReader(Stream))
+					return Reader.ReadToEnd().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+			}).ToArray();
+		}
+
 		public static string Database
 		{
 			get { return Path.Combine(Root, "SQL/減価償却.db"); }
 		}
+
+		static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new System.Collections.Concurrent.BlockingCollection<Action>();
+
+		// Runs a test's body on the one UI thread that all the forms of the tests belong to.
+		public static void UI(Action Body)
+		{
+			if (UIThread == null) {
+				UIThread = new System.Threading.Thread(() => { foreach (Action Next in Work.GetConsumingEnumerable()) Next(); }) { IsBackground = true };
+				UIThread.SetApartmentState(System.Threading.ApartmentState.STA);
+				UIThread.Start();
+			}
+			Exception Failure = null;
+			using (System.Threading.ManualResetEventSlim Done = new System.Threading.ManualResetEventSlim()) {
+				Work.Add(() => { try { Body(); } catch (Exception E) { Failure = E; } finally { Done.Set(); } });
+				Done.Wait();
+			}
+			if (Failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(Failure).Throw();
+		}
+		static System.Threading.Thread UIThread;
 
 		// Pumps the UI thread until the condition holds, at most 20 s.
 		public static void WaitFor(Func<bool> Condition)

@@ -106,6 +106,8 @@ namespace 減価償却
             {
                 Message = String.Format("現在 {0} 台のＰＣが使用中です。\r\n他ＰＣの使用を停止させて下さい。", WideString.ToWideNumber(Use));
                 MessageBox.Show(this, Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Stop);
+                DBComm.CommandText = "USE [減価償却];";
+                DBComm.ExecuteNonQuery();
             }
             else
             {
@@ -177,6 +179,8 @@ namespace 減価償却
             {
                 Message = String.Format("現在 {0} 台のＰＣが使用中です。\r\n他ＰＣの使用を停止させて下さい。", WideString.ToWideNumber(Use));
                 MessageBox.Show(this, Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Stop);
+                DBComm.CommandText = "USE [減価償却];";
+                DBComm.ExecuteNonQuery();
             }
             else
             {
