@@ -42,8 +42,13 @@ namespace Tests
 			return Parent.MdiChildren.Except(Before).OfType<ＤＢバックアップと復元>().Single();
 		}
 
-		// Clicks a button of the dialog and answers its message boxes in turn; returns their texts.
+		// Clicks a button of the dialog, or does Act, and answers the message boxes in turn; returns their texts.
 		public static List<string> Click(Form Dialog, string Button, params DialogResult[] Answers)
+		{
+			return Answer(() => Part<Button>(Dialog, Button).PerformClick(), Answers);
+		}
+
+		public static List<string> Answer(Action Act, params DialogResult[] Answers)
 		{
 			List<string> Texts = new List<string>();
 			using (Timer Answerer = new Timer { Interval = 50 }) {
@@ -54,7 +59,7 @@ namespace Tests
 					Box.DialogResult = Answers[Texts.Count - 1];
 				};
 				Answerer.Start();
-				Part<Button>(Dialog, Button).PerformClick();
+				Act();
 				Application.DoEvents();
 			}
 			Assert.Equal(Answers.Length, Texts.Count);
@@ -157,6 +162,25 @@ namespace Tests
 				string[] Lines = Install.LogLines();
 				Assert.EndsWith(" DBAccess：終了", Lines[Lines.Length - 2]);
 				Assert.EndsWith(" ▲Tracer▲", Lines[Lines.Length - 1]);
+			});
+		}
+	}
+
+	[Collection("Zz Exception")]
+	public class UnhandledExceptionTests
+	{
+		[Fact]
+		public void An_unhandled_exception_is_shown_and_the_program_exits()
+		{
+			Install.UI(() => {
+				Form Open = new Form();
+				Open.Show();
+				MethodInfo Handler = typeof(Main).Assembly.GetType("減価償却.Program")
+					.GetMethod("Application_ThreadException", BindingFlags.NonPublic | BindingFlags.Static);
+				List<string> Texts = MainTests.Answer(() => Handler.Invoke(null, new object[] { null,
+					new System.Threading.ThreadExceptionEventArgs(new InvalidOperationException("boom")) }), DialogResult.OK);
+				Assert.Equal(new[] { "例外発生：boom" }, Texts);
+				Assert.True(Open.IsDisposed);
 			});
 		}
 	}

@@ -21,12 +21,16 @@ namespace 減価償却
             DB.Startup(labDBConnected);
         }
 
-        protected override void OnFormClosed(FormClosedEventArgs e)
+        protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            // DBAccess traces its end, so Tracer is closed after it.
-            DB.Dispose();
-            Tracer.Dispose();
-            base.OnFormClosed(e);
+            base.OnFormClosing(e);
+            // DBAccess traces its end, so Tracer is closed after it. (Closing, not Closed: Mono's
+            // Application.Exit raises only the closing events.)
+            if (!e.Cancel)
+            {
+                DB.Dispose();
+                Tracer.Dispose();
+            }
         }
 
         private void mnuBackup_Click(object sender, EventArgs e)
