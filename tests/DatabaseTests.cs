@@ -12,7 +12,7 @@ namespace Tests
 	{
 		public const string Connection = "Server=tcp:localhost,1433;Database=減価償却;UID=genka;PWD=shokyaku;Pooling=false";
 
-		public static object Scalar(string Sql, string ConnectionString = Connection)
+		internal static object Scalar(string Sql, string ConnectionString = Connection)
 		{
 			using (SqlConnection Conn = new SqlConnection(ConnectionString))
 			using (SqlCommand Comm = new SqlCommand(Sql, Conn)) {
@@ -21,13 +21,13 @@ namespace Tests
 			}
 		}
 
-		public static DateTime BackupDate()
+		internal static DateTime BackupDate()
 		{
 			return (DateTime)Scalar("SELECT [BACKUP] FROM dbo.[会社マスター] WHERE [コード]=0;");
 		}
 
 		// Changes company 0 in the stand-in's file, as another program would, behind the server.
-		public static void ChangeCompany(DateTime Day, DateTime Backup)
+		internal static void ChangeCompany(DateTime Day, DateTime Backup)
 		{
 			using (SqliteConnection Conn = new SqliteConnection("Data Source=" + Install.Database))
 			using (SqliteCommand Comm = new SqliteCommand("UPDATE [会社マスター] SET [決算日]=@Day, [BACKUP]=@Backup WHERE [コード]=0", Conn)) {
@@ -38,7 +38,7 @@ namespace Tests
 			}
 		}
 
-		public static SqlConnection OtherPC()
+		internal static SqlConnection OtherPC()
 		{
 			SqlConnection Conn = new SqlConnection(Connection + ";Workstation ID=別のPC");
 			Conn.Open();

@@ -15,7 +15,7 @@ namespace Tests
 	{
 		static Main Shown;
 
-		public static Main FMain
+		internal static Main FMain
 		{
 			get
 			{
@@ -30,12 +30,12 @@ namespace Tests
 		}
 
 		// A control of a form, by its field name in the form's Designer file.
-		public static T Part<T>(Form Owner, string Name)
+		internal static T Part<T>(Form Owner, string Name)
 		{
 			return (T)Owner.GetType().GetField(Name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Owner);
 		}
 
-		public static ＤＢバックアップと復元 OpenDialog(Main Parent)
+		internal static ＤＢバックアップと復元 OpenDialog(Main Parent)
 		{
 			Form[] Before = Parent.MdiChildren;
 			Part<ToolStripMenuItem>(Parent, "mnuBackup").PerformClick();
@@ -43,12 +43,12 @@ namespace Tests
 		}
 
 		// Clicks a button of the dialog, or does Act, and answers the message boxes in turn; returns their texts.
-		public static List<string> Click(Form Dialog, string Button, params DialogResult[] Answers)
+		internal static List<string> Click(Form Dialog, string Button, params DialogResult[] Answers)
 		{
 			return Answer(() => Part<Button>(Dialog, Button).PerformClick(), Answers);
 		}
 
-		public static List<string> Answer(Action Act, params DialogResult[] Answers)
+		internal static List<string> Answer(Action Act, params DialogResult[] Answers)
 		{
 			List<string> Texts = new List<string>();
 			using (Timer Answerer = new Timer { Interval = 50 }) {
