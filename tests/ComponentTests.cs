@@ -171,7 +171,8 @@ namespace Tests
 		{
 			using (Form Target = new Form()) {
 				EXEIcon.SetIcon(Target);
-				Assert.NotNull(Target.Icon);
+				// The shell stand-in finds no icon in the exe, so the application's system icon is taken.
+				Assert.Same(SystemIcons.Application, Target.Icon);
 				EXEIcon.Destroy();
 			}
 		}
