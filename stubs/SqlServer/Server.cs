@@ -73,11 +73,6 @@ namespace SqlServer
 			}) { IsBackground = true }.Start();
 		}
 
-		public void Stop()
-		{
-			Listener.Stop();
-		}
-
 		#region "TDS packets"
 		static byte[] ReadMessage(Stream s, out byte type)
 		{
