@@ -24,7 +24,6 @@ namespace SqlServer
 		readonly string Folder, Uid, Pwd;
 		readonly List<Session> Sessions = new List<Session>();
 		readonly object Engine = new object();
-		TcpListener Listener;
 		int NextSpid = 51;
 
 		sealed class Session
@@ -60,7 +59,7 @@ namespace SqlServer
 				try { Probe.Connect(IPAddress.Loopback, port); } catch (SocketException) { }
 				if (Probe.Connected) throw new InvalidOperationException("Port " + port + " is in use.");
 			}
-			Listener = new TcpListener(IPAddress.Loopback, port);
+			TcpListener Listener = new TcpListener(IPAddress.Loopback, port);
 			Listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			Listener.Start();
 			new Thread(() => {
