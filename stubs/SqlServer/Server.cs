@@ -280,8 +280,7 @@ namespace SqlServer
 				Done(w, more, 0);
 			} else if ((m = Regex.Match(sql, @"^USE\s+\[(.+)\]$", Options)).Success) {
 				string Name = m.Groups[1].Value;
-				if (!Exists(Name))
-					throw new SqlError(911, string.Format("Database '{0}' does not exist. Make sure that the name is entered correctly.", Name));
+				if (!Exists(Name)) throw NoDatabase(Name);
 				EnvChange(w, 1, Name, me.Database);
 				me.Database = Name;
 				Done(w, more, 0);
@@ -297,7 +296,7 @@ namespace SqlServer
 			} else if ((m = Regex.Match(sql, @"^RESTORE\s+DATABASE\s+\[(.+)\]\s+FROM\s+DISK\s*=\s*'(.+)'(\s+WITH\s+REPLACE)?$", Options)).Success) {
 				string Name = m.Groups[1].Value, Disk = Path.Combine(Folder, m.Groups[2].Value);
 				lock (Sessions)
-					if (Sessions.Any(x => x != me && x.Database.Equals(Name, StringComparison.OrdinalIgnoreCase)))
+					if (Others(me, Name).Any())
 						throw new SqlError(3101, "Exclusive access could not be obtained because the database is in use.");
 				if (!File.Exists(Disk))
 					throw new SqlError(3201, string.Format("Cannot open backup device '{0}'.", m.Groups[2].Value));
@@ -306,8 +305,7 @@ namespace SqlServer
 			} else if ((m = Regex.Match(sql, @"^SELECT\s+COUNT\(DISTINCT\s+hostname\)\s+FROM\s+master\.dbo\.sysprocesses\s+WHERE\s+dbid\s*=\s*db_id\('(.+)'\)\s+AND\s+spid\s*!=\s*@@SPID$", Options)).Success) {
 				int Count;
 				lock (Sessions)
-					Count = Sessions.Where(x => x != me && x.Database.Equals(m.Groups[1].Value, StringComparison.OrdinalIgnoreCase))
-						.Select(x => x.Host).Distinct().Count();
+					Count = Others(me, m.Groups[1].Value).Select(x => x.Host).Distinct().Count();
 				Columns(w, new[] { "" }, new[] { "int" });
 				Row(w, new[] { "int" }, new object[] { Count });
 				Done(w, (ushort)(more | 0x10), 1);
@@ -320,9 +318,19 @@ namespace SqlServer
 
 		string Existing(string database)
 		{
-			if (!File.Exists(FileOf(database)))
-				throw new SqlError(911, string.Format("Database '{0}' does not exist. Make sure that the name is entered correctly.", database));
+			if (!File.Exists(FileOf(database))) throw NoDatabase(database);
 			return FileOf(database);
+		}
+
+		static SqlError NoDatabase(string database)
+		{
+			return new SqlError(911, string.Format("Database '{0}' does not exist. Make sure that the name is entered correctly.", database));
+		}
+
+		// The other sessions on the database; called under lock (Sessions).
+		IEnumerable<Session> Others(Session me, string database)
+		{
+			return Sessions.Where(x => x != me && x.Database.Equals(database, StringComparison.OrdinalIgnoreCase));
 		}
 
 		// SELECT, INSERT, UPDATE and CREATE TABLE run in SQLite on the session's database, with
