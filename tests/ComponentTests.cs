@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
 using Component;
 using Xunit;
@@ -34,6 +36,34 @@ namespace Tests
 			Assert.EndsWith(" " + Mark + ":0001020304+0506070809*0A0B", Lines[2]);
 			Assert.Contains(Mark + " next", File.ReadAllText(Day + "[1].LOG"));
 			Assert.False(File.Exists(Day + "[9].LOG"));
+		}
+
+		static void TraceAndDisposeAtOnce()
+		{
+			Tracer.Trace("before the first file");
+			Tracer.Dispose();
+			// Dropped like any line after Dispose, the second as well as the first.
+			Tracer.TraceError("DBAccess", "DoPing", new SocketException(10060));
+			Tracer.TraceError("DBAccess", "DoPing", new SocketException(10060));
+		}
+
+		static void TraceWhereNoFileOpens()
+		{
+			Tracer.Trace("dropped");
+			Thread.Sleep(600);
+			Tracer.Dispose();
+		}
+
+		[Fact]
+		public void Dispose_writes_what_was_queued_before_the_first_file_and_ends_when_no_file_opens()
+		{
+			string Folder = Path.Combine(Install.Log, "fresh");
+			Assert.True(Install.Fresh("Folder=" + Folder, TraceAndDisposeAtOnce));
+			string[] Lines = File.ReadAllLines(Directory.GetFiles(Folder).Single());
+			Assert.EndsWith(" before the first file", Lines[1]);
+			Assert.EndsWith(" ▲Tracer▲", Lines.Last());
+			// Nothing can be created in /proc, so every open fails.
+			Assert.True(Install.Fresh("Folder=/proc", TraceWhereNoFileOpens));
 		}
 	}
 
@@ -130,6 +160,15 @@ namespace Tests
 				Assert.False(Queue.TryDequeue(Data));
 				Assert.Equal(0, Data.Length);
 			}
+		}
+
+		[Fact]
+		public void Dispose_frees_every_segment()
+		{
+			long Before = Process.GetCurrentProcess().WorkingSet64;
+			for (int i = 0; i < 100; i++) new StringQueue(1 << 20).Dispose();
+			// Each queue holds two segments of 2 MB: freeing only the first would keep 200 MB.
+			Assert.True(Process.GetCurrentProcess().WorkingSet64 - Before < 100 << 20);
 		}
 	}
 

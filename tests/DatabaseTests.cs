@@ -1,6 +1,9 @@
 using System;
 using System.Data.SqlClient;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Component;
 using Mono.Data.Sqlite;
@@ -61,6 +64,38 @@ namespace Tests
 				Assert.Equal("減価償却", DB.SQLConnection.Database);
 				DB.Dispose();
 				Assert.Null(DB.SQLConnection);
+				// A second Dispose, and that of a DBAccess never started, end at once.
+				Assert.True(Install.Ends(DB.Dispose));
+				Assert.True(Install.Ends(new DBAccess().Dispose));
+			}
+		}
+
+		[Fact]
+		public void DBAccess_pings_a_plain_server_name_and_stops_on_one_that_does_not_resolve()
+		{
+			Assert.Equal(0, Install.SetupExitCode);
+			string Config = Process.GetCurrentProcess().ProcessName + ".exe.config", Given = File.ReadAllText(Config);
+			try {
+				foreach (string[] Case in new[] {
+					new[] { "Server=localhost", " DBAccess：SQLServer(IPv4)=127.0.0.1" },
+					new[] { "Server=tcp:no-such-host.invalid,1433", " DBAccess：構成ﾌｧｲﾙ不正(Server)" } }) {
+					File.WriteAllText(Config, Given.Replace("Server=tcp:localhost,1433", Case[0]));
+					// Lines of earlier tests may still be queued: only those after this mark count.
+					string Mark = Guid.NewGuid().ToString("N");
+					Tracer.Trace(Mark);
+					using (Label State = new Label()) {
+						State.CreateControl();
+						DBAccess DB = new DBAccess();
+						DB.Startup(State);
+						try {
+							Install.WaitFor(() => Install.LogLines().SkipWhile(l => !l.EndsWith(Mark)).Any(l => l.EndsWith(Case[1])));
+						} finally {
+							Assert.True(Install.Ends(DB.Dispose));
+						}
+					}
+				}
+			} finally {
+				File.WriteAllText(Config, Given);
 			}
 		}
 

@@ -83,6 +83,28 @@ namespace Tests
 		}
 		static System.Threading.Thread UIThread;
 
+		// Runs Body in a new application domain, where the static parts of Component and Controls
+		// start afresh, with the Tracer setting given (or the tests' own for null). False when Body
+		// has not ended in 10 s.
+		public static bool Fresh(string Tracer, CrossAppDomainDelegate Body)
+		{
+			AppDomainSetup Setup = AppDomain.CurrentDomain.SetupInformation;
+			if (Tracer != null) {
+				Setup.ConfigurationFile = Path.GetFullPath("fresh.config");
+				File.WriteAllText(Setup.ConfigurationFile, "<configuration><appSettings><add key=\"Tracer\" value=\"" + Tracer + "\" /></appSettings></configuration>");
+			}
+			AppDomain Domain = AppDomain.CreateDomain("Fresh", null, Setup);
+			if (!System.Threading.Tasks.Task.Run(() => Domain.DoCallBack(Body)).Wait(10000)) return false;
+			AppDomain.Unload(Domain);
+			return true;
+		}
+
+		// True when Act returns within 5 s.
+		public static bool Ends(Action Act)
+		{
+			return System.Threading.Tasks.Task.Run(Act).Wait(5000);
+		}
+
 		// Pumps the UI thread until the condition holds, at most 20 s.
 		public static void WaitFor(Func<bool> Condition)
 		{

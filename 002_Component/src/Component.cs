@@ -753,11 +753,12 @@ namespace Component
 							NewAddr0 += (1 + SrcInfo);
 						}
 						//
+						// The record is copied before the start moves: once it has moved, another
+						// reader may drain and zero this segment. A failed exchange copies again.
+						Data.Set(_Buff, Addr0 + 1, SrcInfo);
 						if (Interlocked.CompareExchange(ref this.m_LoAddr, NewAddr0, Addr0) == Addr0) {
 							//
-							//  始点アドレスを更新できた時だけ読み込んで抜ける。
-							//
-							Data.Set(_Buff, Addr0 + 1, SrcInfo);
+							//  始点アドレスを更新できた時だけ抜ける。
 							//
 							return true;
 						} else {
@@ -855,8 +856,10 @@ namespace Component
 			{
 				do
 				{
+					// Segment.Dispose clears the link, so the next one is taken first.
+					Segment Next = Temp.Next;
 					Temp.Dispose();
-					Temp = Temp.Next;
+					Temp = Next;
 				} while (Temp != null);
 				//
 				this.m_Tail	= null;

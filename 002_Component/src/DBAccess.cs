@@ -62,14 +62,14 @@ namespace Component
 				_Shutdown = true;
 
 				Tracer.Trace("DBAccess：終了...");
-				// Dispose and Poll hand off through _Shutdown. This sets it true, Poll leaves its
-				// loop and sets it back to false, so this wait ends only after Poll has stopped
-				// and no ping or open is outstanding.
+				// This sets _Shutdown true, so Poll leaves its loop. _BackLog counts a running Poll
+				// as well as each outstanding ping or open, so this wait ends only after Poll has
+				// stopped and none is outstanding, and at once when Poll never ran or has ended.
 				do
 				{
 					Thread.Yield();
 					Thread.Sleep(0);
-				} while (_BackLog > 0 || _Shutdown == true);
+				} while (_BackLog > 0);
 
 				Cleanup();
 
@@ -184,6 +184,7 @@ namespace Component
 
 			Tracer.Trace("DBAccess：開始...");
 
+			Interlocked.Increment(ref _BackLog);
 			Thread.IsBackground = true;
 			Thread.Start();
 		}
@@ -191,10 +192,12 @@ namespace Component
 		/// <summary>
 		/// _BackLog counts outstanding work. It is raised here and lowered by OnPingCompleted, or
 		/// lowered right here if the send threw, in which case the ping is retried after 7.5 s.
+		/// Until the reply, Poll waits: OnPingCompleted sets the next wait.
 		/// </summary>
 		private void DoPing()
 		{
 			Interlocked.Increment(ref _BackLog);
+			Interlocked.Exchange(ref _SpinTime, int.MaxValue);
 			try
 			{
 				_DBEcho.SendAsync(_DBIPv4, PING_TIMEOUT, _Packet, _Options, null);
@@ -312,6 +315,7 @@ namespace Component
 				}
 			}
 			_Shutdown = false;
+			Interlocked.Decrement(ref _BackLog);
 		}
 
         public void LoadCompanyInfo(string Title)
@@ -413,8 +417,8 @@ namespace Component
 
 		/// <summary>
 		/// Drops any prefix up to ':', then a port or instance: "tcp:host,1433" gives "host",
-		/// "srv\inst" gives "srv". A bare name other than "." or "(localhost)" gives an empty
-		/// string.
+		/// "srv\inst" gives "srv". A bare name or address stays as it is, and "." or "(localhost)"
+		/// gives "127.0.0.1".
 		/// </summary>
 		private string GetServerHost(string DataSource)
 		{
@@ -443,11 +447,6 @@ namespace Component
 			if ((DataSource == "(localhost)") || (DataSource == "."))
 			{
 				DataSource = "127.0.0.1";
-			}
-			else
-			{
-				// 不正アドレス
-				DataSource = string.Empty;
 			}
 			return DataSource;
 		}
@@ -508,7 +507,13 @@ namespace Component
 
 		private void OnDBHostResolved(IAsyncResult ar)
 		{
-			IPAddress[] Addresses = Dns.EndGetHostAddresses(ar);
+			IPAddress[] Addresses = new IPAddress[0];
+			// A name that does not resolve stops the monitor like an empty answer.
+			try
+			{
+				Addresses = Dns.EndGetHostAddresses(ar);
+			}
+			catch (SocketException) { }
 
 			if (Addresses.Length == 0)
 			{
@@ -544,7 +549,11 @@ namespace Component
 		private void OnDBStateChange(object sender, StateChangeEventArgs Args)
 		{
 			DBStateChange(Args.CurrentState);
-			Interlocked.Decrement(ref _BackLog);
+			// Only an open matches the raise in DoOpen. A close has no raise to match.
+			if (Args.CurrentState == ConnectionState.Open)
+			{
+				Interlocked.Decrement(ref _BackLog);
+			}
 		}
 
 		private void DBStateChange(ConnectionState State)

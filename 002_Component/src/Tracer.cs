@@ -31,6 +31,7 @@ namespace Component
 		static	StringBuilder	_TextBuffer;
 		static	int				_WinError	= -1;
 		static	int				_SpinLock;
+		static	Thread			_Task;
 
 		static Tracer()
 		{
@@ -65,7 +66,7 @@ namespace Component
 
 			// Waits until the poll thread has drained the queue and closed the file. The buffers
 			// below are disposed only after that, because Poll still reads them until then.
-			do { Thread.Sleep(0); } while (_FileStream != null);
+			_Task.Join();
 
 			_TempBuffer.Dispose();
 			_PushBuffer.Dispose();
@@ -199,6 +200,9 @@ namespace Component
 
 		static string GetNativeMessage(int dwError)
 		{
+			// After Dispose the text buffer is gone and AppendLine drops the line anyway.
+			if (_bShutdown) return string.Empty;
+
 			// Guards the shared _TextBuffer and the cached _WinError, since TraceError can run on
 			// any caller thread.
 			if (Interlocked.CompareExchange(ref _SpinLock, 1, 0) != 0)
@@ -208,26 +212,34 @@ namespace Component
 				do { Tune.SpinOnce(); } while (Interlocked.CompareExchange(ref _SpinLock, 1, 0) != 0);
 			}
 
-			// Repeated codes reuse the last formatted text and skip the FormatMessage call.
-			if (_WinError != dwError)
+			string	NewValue;
+
+			// The lock is released even when formatting throws.
+			try
 			{
-				_WinError	= dwError;
+				// Repeated codes reuse the last formatted text and skip the FormatMessage call.
+				if (_WinError != dwError)
+				{
+					_WinError	= dwError;
 
-				int	Length	= Win32.FormatMessage(Win32.FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, dwError, 0, _TextBuffer, _TextBuffer.Capacity, IntPtr.Zero);
+					int	Length	= Win32.FormatMessage(Win32.FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, dwError, 0, _TextBuffer, _TextBuffer.Capacity, IntPtr.Zero);
 
-				// System messages end in "\r\n"; the two characters are cut when the last one is
-				// '\n'.
-				if (Length > 0 && _TextBuffer[Length-1] == '\n') _TextBuffer.Length -= 2;
+					// System messages end in "\r\n"; the two characters are cut when the last one is
+					// '\n'.
+					if (Length > 0 && _TextBuffer[Length-1] == '\n') _TextBuffer.Length -= 2;
 
-				_TextBuffer.Replace(" ",  string.Empty);
-				_TextBuffer.Replace("　", string.Empty);
-				_TextBuffer.Replace('。', '｡');
-				_TextBuffer.Replace('、', ',');
+					_TextBuffer.Replace(" ",  string.Empty);
+					_TextBuffer.Replace("　", string.Empty);
+					_TextBuffer.Replace('。', '｡');
+					_TextBuffer.Replace('、', ',');
+				}
+
+				NewValue	= _TextBuffer.ToString();
 			}
-
-			string	NewValue	= _TextBuffer.ToString();
-
-			Interlocked.Exchange(ref _SpinLock, 0);
+			finally
+			{
+				Interlocked.Exchange(ref _SpinLock, 0);
+			}
 
 			return NewValue;
 		}
@@ -418,7 +430,8 @@ namespace Component
 			catch
 			{
 				// When the chosen file cannot be opened, higher indexes are tried with CreateNew
-				// until one succeeds. This loop does not stop while every attempt fails.
+				// until one succeeds, past _MaxRollings at most once. When every attempt fails the
+				// file stays closed and WriteFile drops the lines.
 				do
 				{
 					Rollings++;
@@ -431,7 +444,7 @@ namespace Component
 					{
 					}
 				}
-				while (_FileStream == null);
+				while (_FileStream == null && Rollings < _MaxRollings);
 			}
 		}
 
@@ -477,23 +490,28 @@ namespace Component
 			while (!_bShutdown);
 
 			// Writes what was queued up to shutdown, including the closing marker from Dispose,
-			// before the file is closed and Dispose is released.
-			if (!_QueueBuffer.IsEmpty) WriteFile();
+			// before the file is closed and Dispose is released. A Dispose before the first pass
+			// opens the day's file here.
+			if (!_QueueBuffer.IsEmpty)
+			{
+				if (_FileStream == null) OpenFile(DateTime.Now);
+				WriteFile();
+			}
 
 			CloseFile();
 		}
 
 		static void SpawnTask()
 		{
-			Thread	Task	= new Thread(Poll, 512*1024);
+			_Task	= new Thread(Poll, 512*1024);
 
 			// Queued before the thread starts so this header is the first line of the first file.
 			AppendLine(string.Format("▽Tracer▽ '{0}' {1}ﾋﾞｯﾄﾌﾟﾛｾｽ  CLR=v{2}(Build={3})", Environment.MachineName, IntPtr.Size * 8, Environment.Version.ToString(), System.Reflection.Assembly.GetExecutingAssembly().ImageRuntimeVersion));
 
 			// A background thread does not keep the process alive. Lines still queued at exit
 			// without Dispose are lost.
-			Task.IsBackground	= true;
-			Task.Start();
+			_Task.IsBackground	= true;
+			_Task.Start();
 		}
 
 		static void WriteFile()
