@@ -67,6 +67,16 @@ namespace Tests
 				Rate Box = Shown(new Rate { MaxLength = 5 });
 				Type(Box, "20x.5a2");
 				Assert.Equal("0.52", Box.Text);
+				// Typed over all of it, or in front of it, the rules of the first place hold.
+				Box.SelectAll();
+				Type(Box, "9");
+				Box.Select(0, 0);
+				Type(Box, "1");
+				Assert.Equal("0.52", Box.Text);
+				// A rate pasted beside other text would make two points.
+				Box.Text = "0";
+				Box.Select(1, 0);
+				Paste(Box, "0.1");
 				Box.Text = string.Empty;
 				Paste(Box, "1.5");
 				Paste(Box, "0.1255");
@@ -93,6 +103,20 @@ namespace Tests
 				}
 				Assert.Equal(1, Small.Pasted);
 				Assert.Equal(1, Large.Pasted);
+			});
+		}
+
+		[Fact]
+		public void Number_boxes_pass_the_clipboard_and_undo_shortcuts_to_the_edit_control()
+		{
+			Install.UI(() => {
+				foreach (TextBox Box in new TextBox[] { new Code(), new Rate(), new Int32(), new Int64() }) {
+					string Reached = string.Empty;
+					Box.KeyPress += (s, e) => Reached += e.KeyChar;
+					Type(Shown(Box), "\x03\x16\x18\x1a");
+					Assert.Equal("\x03\x16\x18\x1a", Reached);
+					Box.FindForm().Close();
+				}
 			});
 		}
 
@@ -140,9 +164,16 @@ namespace Tests
 			});
 		}
 
+		static void WithoutVisualStyles()
+		{
+			Application.VisualStyleState = System.Windows.Forms.VisualStyles.VisualStyleState.NoneEnabled;
+			DatePickerEx.NullDate();
+		}
+
 		[Fact]
 		public void DatePickerEx_empties_on_null_DBNull_and_1900_and_Space_toggles_today()
 		{
+			Assert.True(Install.Fresh(null, WithoutVisualStyles));
 			Install.UI(() => {
 				DatePickerEx Date = Shown(new DatePickerEx());
 				Assert.Equal(new DateTime(1900, 1, 1), DatePickerEx.NullDate());

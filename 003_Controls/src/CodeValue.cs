@@ -29,12 +29,14 @@ namespace Controls {
       }
 
       /// <summary>
-      /// Backspace passes, Enter and Escape are swallowed, and anything else but a digit is
-      /// refused.
+      /// Backspace and the clipboard and undo shortcuts pass, Enter and Escape are swallowed, and
+      /// anything else but a digit is refused.
       /// </summary>
       protected virtual void OnChar(KeyPressEventArgs e) {
          switch (e.KeyChar) {
-            case (char)8: break;
+            // Ctrl+C, Ctrl+V, Ctrl+X and Ctrl+Z pass like Backspace: the edit control turns them
+            // into copy, paste (through WM_PASTE), cut and undo.
+            case (char)8: case (char)3: case (char)22: case (char)24: case (char)26: break;
             case (char)13:
             case (char)27:
                e.Handled = true;

@@ -36,8 +36,8 @@ namespace Controls {
       private static DateTime NULL_DATE;
 
       /// <summary>
-      /// When the theme lacks the drop-down button element, OnPaint falls back to the combo-box
-      /// renderer or the classic button.
+      /// When visual styles are off or the theme lacks the drop-down button element, OnPaint falls
+      /// back to the combo-box renderer or the classic button.
       /// </summary>
       static DatePickerEx() {
          NULL_DATE = Convert.ToDateTime(NULL_DATESTRING);
@@ -46,7 +46,7 @@ namespace Controls {
             DP_SHOWCALENDARBUTTONRIGHT,
             DPSCBR_NORMAL
          );
-         if (VisualStyleRenderer.IsElementDefined(element)) {
+         if (VisualStyleRenderer.IsSupported && VisualStyleRenderer.IsElementDefined(element)) {
             _Picker = new VisualStyleRenderer(element);
          }
          _ComboBoxRenderer = ComboBoxRenderer.IsSupported;

@@ -58,8 +58,10 @@ namespace Controls
 			switch(c)
 			{
 			// Backspace is always passed through so the user can delete regardless of the current
-			// length.
+			// length, and so are Ctrl+C, Ctrl+V, Ctrl+X and Ctrl+Z, which the edit control turns into
+			// copy, paste (through WM_PASTE), cut and undo.
 			case (char)Keys.Back:	// Backspaceキー。
+			case (char)3: case (char)22: case (char)24: case (char)26:
 				return;
 
 			// Enter and Escape are swallowed so they never reach the base text box as characters.
@@ -69,18 +71,19 @@ namespace Controls
 				return;
 			}
 
-			// The first two positions are checked by text length, not caret position, so with text
-			// already present any digit passes the default branch wherever the caret is.
-			switch(this.TextLength)
+			// The rule is picked by the position the character lands at, which replaces the
+			// selection. The character after the selection moves up one and must still fit there.
+			int next = this.SelectionStart + this.SelectionLength;
+			switch(this.SelectionStart)
 			{
 			case 0: // 先頭文字：基本範囲は「0.XXX」であるので、入力文字は 0 ～ 1 である必要がある。
-				if(! (c >= '0' && c <= '1'))
+				if(! (c >= '0' && c <= '1') || (next < this.TextLength && this.Text[next] != '.'))
 				{
 					e.Handled = true;
 				}
 				break;
 			case 1: // ２文字目：２文字目は必ず「.」となる必要がある。
-				if(c != '.')
+				if(c != '.' || (next < this.TextLength && this.Text[next] == '.'))
 				{
 					e.Handled = true;
 				}
@@ -113,14 +116,16 @@ namespace Controls
                 // であればそのテキストはペーストされた文字列と置き換えられるため「テキストボックス
                 // に既に入力されている文字数」から「選択されている文字数」を減じた文字数が
                 // TextBoxに入力ができる残りの文字数を上回っていないことを検査している。）
+                // A rate is pasted only over the whole text, so that the result is that rate.
                 if
                     (
+                    this.SelectionLength == this.TextLength &&
                     this.regex.IsMatch(clipboardText) &&
                     (this.MaxLength - (this.TextLength - this.SelectionLength) >= clipboardText.Length)
                     )
                 {
-                    // Example: MaxLength 6, text "0.1" with one character selected leaves 6 - (3 -
-                    // 1) = 4 free, so "0.25" fits and "0.125" does not.
+                    // Example: MaxLength 5, with all of "0.1" selected, leaves 5 - (3 - 3) = 5
+                    // free, so "0.125" fits and "0.1255" does not.
                     handled = true;
                 }
             }

@@ -30,12 +30,14 @@ namespace Controls {
       }
 
       /// <summary>
-      /// Backspace passes and Enter and Escape are swallowed. An empty box takes only 1–9 first,
-      /// and after that any digit.
+      /// Backspace and the clipboard and undo shortcuts pass, and Enter and Escape are swallowed. An
+      /// empty box takes only 1–9 first, and after that any digit.
       /// </summary>
       protected virtual void OnChar(KeyPressEventArgs e) {
          switch (e.KeyChar) {
-            case (char)8: break;
+            // Ctrl+C, Ctrl+V, Ctrl+X and Ctrl+Z pass like Backspace: the edit control turns them
+            // into copy, paste (through WM_PASTE), cut and undo.
+            case (char)8: case (char)3: case (char)22: case (char)24: case (char)26: break;
             case (char)13:
             case (char)27:
                e.Handled = true;

@@ -138,6 +138,7 @@ namespace Controls {
       /// Recounts bytes after each edit. Resetting Modified lets the next edit raise this again.
       /// </summary>
       protected override void OnModifiedChanged(EventArgs e) {
+         base.OnModifiedChanged(e);
          if (_IsZenHan) {
             Int32 i = 0;
             if (base.TextLength > 0) {
@@ -352,7 +353,7 @@ namespace Controls {
             String text = Clipboard.GetText();
             Boolean bFlag = false;
             Int32 n = 0;
-            n = text.IndexOf('\r');
+            n = text.IndexOfAny(new Char[] { '\r', '\n' });
             if (n >= 0) {
                text = text.Substring(0, n);
                bFlag = true;
