@@ -96,6 +96,8 @@ namespace Tests
 				}
 			} finally {
 				File.WriteAllText(Config, Given);
+				// An idle pooled session of these connections would count as another PC in the dialog.
+				SqlConnection.ClearAllPools();
 			}
 		}
 
