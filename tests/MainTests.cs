@@ -134,6 +134,7 @@ namespace Tests
 					DateTime Before = DatabaseTests.BackupDate();
 					const string Busy = "現在 １ 台のＰＣが使用中です。\r\n他ＰＣの使用を停止させて下さい。";
 					Assert.Equal(Busy, Click(Dialog, "cmdBackup", DialogResult.Yes, DialogResult.OK)[1]);
+					Assert.Equal("減価償却", Parent.DB.SQLConnection.Database);
 					Assert.Equal(Busy, Click(Dialog, "cmdRestore", DialogResult.Yes, DialogResult.OK)[1]);
 					Assert.Equal(Before, DatabaseTests.BackupDate());
 					Assert.True(Part<Control>(Dialog, "cmdBackup").Enabled && Part<Control>(Dialog, "cmdRestore").Enabled);
