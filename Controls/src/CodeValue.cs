@@ -3,6 +3,8 @@ using System.ComponentModel;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
+using Component;
+
 namespace Controls {
 
    /// <summary>
@@ -36,9 +38,9 @@ namespace Controls {
          switch (e.KeyChar) {
             // Ctrl+C, Ctrl+V, Ctrl+X and Ctrl+Z pass like Backspace: the edit control turns them
             // into copy, paste (through WM_PASTE), cut and undo.
-            case (char)8: case (char)3: case (char)22: case (char)24: case (char)26: break;
-            case (char)13:
-            case (char)27:
+            case (char)Keys.Back: case (char)3: case (char)22: case (char)24: case (char)26: break;
+            case (char)Keys.Enter:
+            case (char)Keys.Escape:
                e.Handled = true;
                return;
             default:
@@ -68,12 +70,12 @@ namespace Controls {
       protected override void WndProc(ref Message m) {
          switch (m.Msg) {
             // A refused character or paste never reaches the base WndProc.
-            case 0x102:
+            case Win32.Msgs.WM_CHAR:
                KeyPressEventArgs ke = new KeyPressEventArgs((Char)m.WParam.ToInt32());
                OnChar(ke);
                if (ke.Handled) return;
                break;
-            case 0x0302:
+            case Win32.Msgs.WM_PASTE:
                if (!OnPaste(EventArgs.Empty)) {
                   return;
                }

@@ -41,7 +41,7 @@ namespace Controls {
             // Every character is consumed here and never reaches the base combo box. Typing "1",
             // "2", ":" searches "1", then "12", then "12:", and then starts over. Any other
             // character only resets the code.
-            case 0x0102:
+            case Win32.Msgs.WM_CHAR:
                char chr = (char)m.WParam.ToInt32();
                if (chr >= 48 && chr <= 57) {
                   stbCode.Append(chr);

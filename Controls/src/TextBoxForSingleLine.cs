@@ -197,9 +197,9 @@ namespace Controls {
          Int32 n = m.WParam.ToInt32();
          switch (m.Msg) {
             case 0x100:
-               if (n != 46) {
+               if (n != (Int32)Keys.Delete) {
                   // Ctrl+A selects all text.
-                  if (n == 65) {
+                  if (n == (Int32)Keys.A) {
                      if ((Control.ModifierKeys & Keys.Control) != 0) {
                         this.SelectAll();
                         bFlag = true;
@@ -207,14 +207,14 @@ namespace Controls {
                   }
                }
                break;
-            case 0x102:
+            case Win32.Msgs.WM_CHAR:
                switch (n) {
                   // Backspace always passes, so text can shrink even at the limit.
-                  case 8:
+                  case (Int32)Keys.Back:
                      break;
                   // Enter and Escape are swallowed and never reach the edit.
-                  case 13:
-                  case 27:
+                  case (Int32)Keys.Enter:
+                  case (Int32)Keys.Escape:
                      bFlag = true;
                      break;
                   default:
