@@ -18,26 +18,26 @@ namespace SetupICON
             string docpath = path;
             // Parent folder = StartupPath up to its last backslash, e.g. "C:\App\DB" gives
             // "C:\App".
-            int firstindex = docpath.LastIndexOf('\\');
+            int lastindex = docpath.LastIndexOf('\\');
             // A trailing backslash is skipped so the parent is still found, e.g. "C:\App\DB\"
             // gives "C:\App". A path with no backslash makes Substring throw.
-            if (firstindex == docpath.Length - 1)
+            if (lastindex == docpath.Length - 1)
             {
-                firstindex = docpath.LastIndexOf('\\', firstindex - 1);
+                lastindex = docpath.LastIndexOf('\\', lastindex - 1);
             }
-            docpath = docpath.Substring(0, firstindex);
+            docpath = docpath.Substring(0, lastindex);
 
             //マニュアル
-            ShortcutHelper.ShowShortcutICONToDesktop(@"\減価償却支援システムのドキュメント.lnk",
+            ShortcutHelper.ShowShortcutICONToDesktop(ShortcutHelper.LNKNAME_DOCFOLDER,
                 docpath + @"\減価償却DOCs", @"C:\Windows\System32\shell32.DLL,126", "減価償却支援システムのドキュメント", false);
             //SQLServerのＤＢエンジン
-            ShortcutHelper.ShowShortcutICONToDesktop(@"\①６４ﾋﾞｯﾄＤＢ管理ｼｽﾃﾑのインストール.lnk",
+            ShortcutHelper.ShowShortcutICONToDesktop(ShortcutHelper.LNKNAME_INSTALLDATABASE_64,
                 path + @"\SQLServer2016-SSEI-Expr.EXE", path + @"\setup.ico", "６４ﾋﾞｯﾄＤＢエンジンをインストールします。", false);
             //SQLServerのＤＢエンジンの接続設定
-            ShortcutHelper.ShowShortcutICONToDesktop(@"\②ＤＢ管理システムとの接続設定.lnk",
+            ShortcutHelper.ShowShortcutICONToDesktop(ShortcutHelper.LNKNAME_DBCONNECTION,
                 path + @"\SetupDBConnection.EXE", path + @"\setup.ico", "ＤＢ管理システムとの接続設定を行います。", false);
             //減価償却支援システムのＤＢセットアップ
-            ShortcutHelper.ShowShortcutICONToDesktop(@"\③減価償却ＤＢのセットアップ.lnk",
+            ShortcutHelper.ShowShortcutICONToDesktop(ShortcutHelper.LNKNAME_MYDBSETUP,
                 path + @"\DBSetup.CMD", path + @"\setup.ico", "減価償却のＤＢをセットアップします。", true);
             // Always 0; failures surface only as exceptions.
             return 0;
