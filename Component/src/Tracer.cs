@@ -157,7 +157,7 @@ namespace Component
 			// the 5th, '*' after the 10th), so Length/5 extra chars. Example: Title "RX:" and 12
 			// bytes gives 3 + 24 + 2 = 29 chars.
 			string	hexdump	= new string(' ', PrefLen + (Length << 1) + (Length / 5));
-			int		bExert	= 0;
+			int		bValue	= 0;
 
 			// Writes straight into the newly allocated string's characters, so nothing here may
 			// shorten or reuse hexdump before AppendLine. Offset + Length must lie inside
@@ -176,10 +176,10 @@ namespace Component
 
 					for (int i = 0; i < Length; i++) 
 					{
-						bExert = *iopos++;
+						bValue = *iopos++;
 
-						*hexpos++ = Hexa[bExert >> 4];
-						*hexpos++ = Hexa[bExert & 15];
+						*hexpos++ = Hexa[bValue >> 4];
+						*hexpos++ = Hexa[bValue & 15];
 
 						switch (i % 10)
 						{
@@ -343,12 +343,12 @@ namespace Component
 
 		static void LoadSettings()
 		{
-			Process	Now	= Process.GetCurrentProcess();
+			Process	CurrentProcess	= Process.GetCurrentProcess();
 
-			_BaseFileName	= Now.ProcessName;
+			_BaseFileName	= CurrentProcess.ProcessName;
 
-			Now.Close();
-			Now.Dispose();
+			CurrentProcess.Close();
+			CurrentProcess.Dispose();
 
 			try
 			{
@@ -519,7 +519,7 @@ namespace Component
 			_PushBuffer.Clear();
 
 			while (_QueueBuffer.TryDequeue(_TempBuffer))
-				_PushBuffer.Add((IStringBuffer)_TempBuffer);
+				_PushBuffer.Add(_TempBuffer);
 
 			if (_PushBuffer.Length > 0)
 			{
