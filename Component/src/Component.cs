@@ -772,10 +772,10 @@ namespace Component
 						}
 					}
 					//
-					Segment PrevSeg = this.m_SGNext;			// まずは次段に切り替えられるか試してみる
+					Segment NextSeg = this.m_SGNext;			// まずは次段に切り替えられるか試してみる
 					//
-					if ((PrevSeg == null)					// 次段が存在していなかったら
-					||  (PrevSeg.m_HiAddr == 0))			// 次段が未使用だったら
+					if ((NextSeg == null)					// 次段が存在していなかったら
+					||  (NextSeg.m_HiAddr == 0))			// 次段が未使用だったら
 						return false;						// 次段は空きじゃった残念と返す
 					//
 					if (StringQueue.ToTransit(ref this.m_DoSpin)) {	// 切り替え中にできたら
@@ -789,14 +789,14 @@ namespace Component
 						this.m_LoAddr		= this.m_HiAddr = 0;			// この段の始点、終点アドレスを0にする
 						Win32.RtlZeroMemoryC(_Buff, this.m_Length);	// この段の文字列を NULL で埋める
 						//
-						Segment Tail		= PrevSeg;				// 次段の情報を取得して
+						Segment Tail		= NextSeg;				// 次段の情報を取得して
 						// The drained segment is appended after the last segment in the chain, so
 						// it is reused instead of allocating a new one.
 						while (Tail.m_SGNext != null)					// 次段に次段が確保されているかしらん
 							Tail	= Tail.m_SGNext;					// 最終段を確認する。
 						Tail.m_SGNext		= this;					// 最終段のリンクに、今の段を仕込む
 						//
-						this.m_Parent.m_Head = PrevSeg;					// 読込対象の先頭を次段に設定
+						this.m_Parent.m_Head = NextSeg;					// 読込対象の先頭を次段に設定
 						this.m_DoSpin		= 0;						// 切り替え中の記録をクリア
 						//
 						return false;
@@ -990,28 +990,28 @@ namespace Component
 		#region "ワイド英数変換"
 		public static string ToWideNumber(byte Value)
 		{
-			string Dummy	= string.Empty;
+			string Wide	= string.Empty;
 			//
 			string Number	= Value.ToString();
 			for (int i=0; i<Number.Length; i++) {
 				char Data = Number[i];
 				// Masking with 0xf turns '0'..'9' into 0..9, which is then added to the full-width
 				// zero.
-				Dummy = Dummy + (((char)('０' + (Data & 0xf))).ToString());
+				Wide = Wide + (((char)('０' + (Data & 0xf))).ToString());
 			}
-			return Dummy;
+			return Wide;
 		}
 
 		public static string ToWideNumber(int Value)
 		{
-			string Dummy	= string.Empty;
+			string Wide	= string.Empty;
 			//
 			string Number	= Value.ToString();
 			for (int i=0; i<Number.Length; i++) {
 				char Data = Number[i];
-				Dummy = Dummy + (((char)('０' + (Data & 0xf))).ToString());
+				Wide = Wide + (((char)('０' + (Data & 0xf))).ToString());
 			}
-			return Dummy;
+			return Wide;
 		}
 		public unsafe static string ToWideNumber(int Value, bool AllowThousands = false)
 		{
@@ -1074,17 +1074,17 @@ namespace Component
 			if (Text.Length > 0) {
 				TextElementEnumerator allUnicode = StringInfo.GetTextElementEnumerator(Text);
 				//
-				int Dummy	= 0;
+				int Code	= 0;
 				while (allUnicode.MoveNext()) {
 					// Only the first UTF-16 unit of each text element is checked. A surrogate pair
 					// starts at 0xD800 or above and so counts as 2. For example, "Aあ" gives 3.
-					Dummy = ((string)allUnicode.Current)[0];
+					Code = ((string)allUnicode.Current)[0];
 					//
-					if (Dummy < 0x100)
+					if (Code < 0x100)
 						MaxLength++;	// 半角
-					else if (Dummy >= 0xff61 && 0xff9f >= Dummy)
+					else if (Code >= 0xff61 && 0xff9f >= Code)
 						MaxLength++;	// 半角
-					else if (Dummy >= 0xffe8 && 0xffee >= Dummy)
+					else if (Code >= 0xffe8 && 0xffee >= Code)
 						MaxLength++;	// 半角
 					else
 						MaxLength += 2;	// 全角
@@ -1278,7 +1278,7 @@ namespace Component
 		{
 			ProcessStartInfo pStart = new ProcessStartInfo();
 			// Stays 0 when WaitExit is false, because the exit code is not read.
-			int GetExitCode	= 0;
+			int ExitCode	= 0;
 
 			pStart.FileName = Environment.GetEnvironmentVariable("ComSpec");
 			pStart.CreateNoWindow = true;
@@ -1288,16 +1288,16 @@ namespace Component
 			// callers must quote paths that contain spaces.
 			pStart.Arguments = "/c " + FileName + " " + Params.Trim();
 
-			Process delProcess = Process.Start(pStart);
+			Process cmdProcess = Process.Start(pStart);
 
 			if (WaitExit) {
-				delProcess.WaitForExit();
-				GetExitCode = delProcess.ExitCode;
+				cmdProcess.WaitForExit();
+				ExitCode = cmdProcess.ExitCode;
 			}
-			delProcess.Close();
-			delProcess.Dispose();
+			cmdProcess.Close();
+			cmdProcess.Dispose();
 
-			return GetExitCode;
+			return ExitCode;
 		}
 	}//【起動ファイルを起動する】
 	#endregion
