@@ -174,7 +174,7 @@ namespace Component
 
 		public void Startup(Label labDBConnected)
 		{
-			Thread Thread = new Thread(Poll, 512*1024);
+			Thread PollThread = new Thread(Poll, 512*1024);
 
 			_Shutdown = false;
 
@@ -185,8 +185,8 @@ namespace Component
 			Tracer.Trace("DBAccess：開始...");
 
 			Interlocked.Increment(ref _BackLog);
-			Thread.IsBackground = true;
-			Thread.Start();
+			PollThread.IsBackground = true;
+			PollThread.Start();
 		}
 
 		/// <summary>
@@ -254,27 +254,27 @@ namespace Component
 
 		private void Poll()
 		{
-			int EraseBefore = 0;
-			int ExpiresTime;
+			int NextTick = 0;
+			int TickCount;
 			// Holds the state last shown on the label, so UI updates are posted only on change.
 			bool DBConnected = labDBConnected.Enabled;
 
 			Spinup();
 			while (_Shutdown == false)
 			{
-				ExpiresTime = Environment.TickCount;
-				if (ExpiresTime < EraseBefore)
+				TickCount = Environment.TickCount;
+				if (TickCount < NextTick)
 				{
-					Thread.Sleep(EraseBefore - ExpiresTime);
+					Thread.Sleep(NextTick - TickCount);
 
 					if (_Shutdown == true)
 					{
 						break;
 					}
-					ExpiresTime = Environment.TickCount;
+					TickCount = Environment.TickCount;
 				}
 				// Paces the loop at one pass per 250 ms.
-				EraseBefore = ExpiresTime + IDLLING_TIME;
+				NextTick = TickCount + IDLLING_TIME;
 
 				// 終了動作のみのため同期操作無し
 				if ((_DBOpen == false) && ((Interlocked.Add(ref _SpinTime, -IDLLING_TIME) <= 0)))
